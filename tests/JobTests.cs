@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -17,7 +16,7 @@ namespace mivotec.Tests
     {
         static readonly string served = Environment.GetEnvironmentVariable("UPDATE_FOLDER")
             ?? throw new InvalidOperationException("run the tests through stubs/run");
-        // Installations are made three levels below the root, the deepest the search reaches.
+        // Installations are made in /tmp/<root>/<name>: three folders below /, the deepest the search lists.
         readonly string root = Path.Combine("/tmp", "mivotec-test-" + Guid.NewGuid().ToString("N"));
 
         public JobTests()
