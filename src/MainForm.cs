@@ -163,7 +163,7 @@ namespace mivotec
 
         async Task<string?> GetAvailableServerAsync()
         {
-            var servers = new[] { "http://www.updates1.example", "https://www.updates2.example" };
+            var servers = new[] { "https://www.updates1.example", "https://www.updates2.example" };
             using var client = new HttpClient();
             client.Timeout = TimeSpan.FromSeconds(2); // هر سرور حداکثر ۲ ثانیه فرصت داره
             foreach (var server in servers)

@@ -37,7 +37,7 @@ namespace mivotec.Tests
             WithForm(form =>
             {
                 string version = FileVersionInfo.GetVersionInfo(Application.ExecutablePath).FileVersion;
-                Assert.Contains(" نگارش " + version + " از طریق سرور http://www.updates1.example", form.Text);
+                Assert.Contains(" نگارش " + version + " از طریق سرور https://www.updates1.example", form.Text);
                 Assert.StartsWith("کاربر محترم", Find<TextBox>(form, "textBox1").Text);
                 Assert.Equal("Vazir", Find<TextBox>(form, "textBox1").Font.Name);
             });
