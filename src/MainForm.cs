@@ -79,6 +79,7 @@ namespace mivotec
                 if (string.IsNullOrEmpty(availableServer))
                 {
                     timerBlink.Stop();
+                    lblStatus.Visible = true;
                     lblStatus.Font = new Font(lblStatus.Font, FontStyle.Regular);
                     lblStatus.ForeColor = Color.Black;
                     MessageBox.Show("❌ هیچ سروری در دسترس نیست. لطفاً اتصال اینترنت یا سرورها را بررسی کنید.");
@@ -111,6 +112,7 @@ namespace mivotec
             }
 
             timerBlink.Stop();
+            lblStatus.Visible = true;
             lblStatus.Font = new Font(lblStatus.Font, FontStyle.Regular);
             lblStatus.ForeColor = Color.Black;
 
@@ -723,10 +725,9 @@ namespace mivotec
 
             // بررسی اینکه فایل دانلود شده      جدیدتر باشد باشد
 
-            string selectedFolder = lstPaths.SelectedItems[0].ToString();
-
-            string existingExePath = Path.Combine(selectedFolder, exeName);
-            if (!IsDownloadedFileNewer(downloadedZipPath, existingExePath, exeName))
+            var selectedFolders = lstPaths.SelectedItems.Cast<object>().Select(f => f.ToString())
+                .Where(selectedFolder => IsDownloadedFileNewer(downloadedZipPath, Path.Combine(selectedFolder, exeName), exeName)).ToList();
+            if (selectedFolders.Count == 0)
             {
                 // نیازی به نصب نبیست
                 MessageBox.Show("هیچ افزایش جدیدی نسبت به نسخه نصب\u200C شده یافت نشد.");
@@ -753,7 +754,7 @@ namespace mivotec
 
             int successCount = 0;
 
-            foreach (var folder in lstPaths.SelectedItems)
+            foreach (var folder in selectedFolders)
             {
                 string selectFolder = folder.ToString();
 
@@ -807,6 +808,8 @@ namespace mivotec
                 {
                     if (!response.IsSuccessStatusCode)
                     {
+                        timerBlink.Stop();
+                        lblStatus.Visible = true;
                         MessageBox.Show($"❌ فایل به\u200Cروزرسانی {programType} در دسترس نیست.");
                         return null;
                     }
@@ -815,10 +818,13 @@ namespace mivotec
                     await response.Content.CopyToAsync(fs);
                 }
                 timerBlink.Stop();
+                lblStatus.Visible = true;
                 return localZipPath;
             }
             catch (Exception ex)
             {
+                timerBlink.Stop();
+                lblStatus.Visible = true;
                 MessageBox.Show("خطا در دانلود فایل: " + ex.Message);
                 return null;
             }

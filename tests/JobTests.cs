@@ -125,6 +125,41 @@ namespace mivotec.Tests
                 // A second install on the same day gets the next numbered backup folder.
                 Assert.True((bool)Call(form, "InstallFromZip", zip, folder, "bas90.exe"));
                 Assert.Equal("bas90.exe", File.ReadAllText(Path.Combine(backup + "_1", "bas90.exe")));
+
+                // Through the button, with the first selected folder current and the second older: the older
+                // one is installed, the current one is left; the status shows again when the blink stops.
+                string older = MakeInstallation("older", "bas90.exe", "bas90_data.mdf", "bas90_data.ldf");
+                File.SetLastWriteTime(Path.Combine(older, "bas90.exe"), new DateTime(2020, 1, 1));
+                File.SetLastWriteTime(exe, DateTime.Now.AddDays(1));
+                var list = Find<ListBox>(form, "lstPaths");
+                list.Items.Clear();
+                list.Items.AddRange(new object[] { folder, older });
+                list.SetSelected(0, true);
+                list.SetSelected(1, true);
+                ((System.Windows.Forms.Timer)typeof(MainForm).GetField("timerBlink", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .GetValue(form)).Interval = 600000;
+                Find<Label>(form, "lblStatus").Visible = false; // the blink's hidden phase
+                int messages = 0;
+                using var answer = new System.Windows.Forms.Timer { Interval = 100 };
+                answer.Tick += (s, e) =>
+                {
+                    foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f != form && f.Visible).ToList())
+                    {
+                        if (open is FrmYesNo)
+                            open.AcceptButton.PerformClick();
+                        else
+                        {
+                            open.Close();
+                            messages++;
+                        }
+                    }
+                };
+                answer.Start();
+                Find<Button>(form, "btnInstallUpgrade").PerformClick();
+                PumpUntil(() => messages > 0);
+                Assert.Equal("bas90.exe", File.ReadAllText(Path.Combine(older, "bas90.exe")));
+                Assert.False(Directory.Exists(backup + "_2"));
+                Assert.True(Find<Label>(form, "lblStatus").Visible);
             });
         }
 
