@@ -145,8 +145,10 @@ namespace mivotec
             rbhes.CheckedChanged += ProgramRadioChanged;
             rbhog.CheckedChanged += ProgramRadioChanged;
 
+            groupBox1.Enabled = false; // تا پایان جستجو برنامه دیگری انتخاب نشود
             var foundFolders = await Task.Run(() =>
                 FindValidInstallationFolders(exeFile, dataFile1, dataFile2));
+            groupBox1.Enabled = true;
 
             lstPaths.Items.Clear();
             foreach (var folder in foundFolders)
@@ -659,6 +661,7 @@ namespace mivotec
             if (sender is RadioButton rb && rb.Checked)
             {
                 btnInstallUpgrade.Enabled = false;
+                groupBox1.Enabled = false; // تا پایان جستجو برنامه دیگری انتخاب نشود
                 lblStatus.Text = "در حال شناسایی برنامه جدید ...";
                 lstPaths.Items.Clear();
 
@@ -680,6 +683,7 @@ namespace mivotec
                 }
                 var foundFolders = await Task.Run(() =>
                     FindValidInstallationFolders(exeFile, dataFile1, dataFile2));
+                groupBox1.Enabled = true;
 
                 foreach (var folder in foundFolders)
                 {

@@ -89,9 +89,11 @@ namespace mivotec.Tests
                 Assert.DoesNotContain(hes, list.Items.Cast<string>());
 
                 Find<RadioButton>(form, "rbhes").Checked = true;
+                Assert.False(Find<RadioButton>(form, "rbhog").Enabled); // no second choice while the search runs
                 PumpUntil(() => Find<Label>(form, "lblStatus").Text.StartsWith("تعداد"));
 
                 Assert.Contains(hes, list.SelectedItems.Cast<string>());
+                Assert.True(Find<RadioButton>(form, "rbhog").Enabled);
                 Assert.True(Find<Button>(form, "btnInstallUpgrade").Enabled);
             });
         }
