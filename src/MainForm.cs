@@ -23,6 +23,7 @@ namespace mivotec
     public class MainForm : Form
     {
         private PrivateFontCollection _fonts = new PrivateFontCollection();
+        private IntPtr fontPtr; // حافظه فونت تا پایان فرم برای _fonts نگه داشته می شود
         private readonly string extractFolder = Path.Combine(Path.GetTempPath(), "mivotec_extract");
 
         public MainForm()
@@ -276,10 +277,9 @@ namespace mivotec
             stream.Read(data, 0, data.Length);
             stream.Close();
 
-            IntPtr fontPtr = Marshal.AllocCoTaskMem(data.Length);
+            fontPtr = Marshal.AllocCoTaskMem(data.Length);
             Marshal.Copy(data, 0, fontPtr, data.Length);
             _fonts.AddMemoryFont(fontPtr, data.Length);
-            Marshal.FreeCoTaskMem(fontPtr);
 
             return new Font(_fonts.Families[0], size, style);
         }
@@ -926,6 +926,9 @@ namespace mivotec
                 components.Dispose();
             }
             base.Dispose(disposing);
+            _fonts.Dispose();
+            Marshal.FreeCoTaskMem(fontPtr);
+            fontPtr = IntPtr.Zero;
         }
 
 
