@@ -110,6 +110,7 @@ namespace mivotec
             catch (Exception ex)
             {
                 lblStatus.Text = "خطا در بررسی نسخه جدید: " + ex.Message;
+                MessageBox.Show(lblStatus.Text);
             }
 
             timerBlink.Stop();
