@@ -266,7 +266,7 @@ namespace mivotec
         private static readonly HttpClient httpClient = new HttpClient();
 
 
-        // 1. تابع مشترک فونت
+        // تابع مشترک فونت
         private Font LoadEmbeddedFont(string resourceName, float size, FontStyle style = FontStyle.Regular)
         {
             var asm = typeof(MainForm).Assembly;
@@ -285,7 +285,7 @@ namespace mivotec
             return new Font(_fonts.Families[0], size, style);
         }
 
-        // 2. تابع مشترک دیالوگ فارسی
+        // تابع مشترک دیالوگ فارسی
         private DialogResult ShowPersianRetryCancel(string message, string title)
         {
             using (Form prompt = new Form())
