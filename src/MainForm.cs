@@ -761,11 +761,9 @@ namespace mivotec
 
             foreach (var folder in selectedFolders)
             {
-                string selectFolder = folder.ToString();
-
                 try
                 {
-                    bool success = InstallFromZip(downloadedZipPath, selectFolder, exeName);
+                    bool success = InstallFromZip(downloadedZipPath, folder, exeName);
                     if (success) successCount++;
                     else
                         MessageBox.Show($"❌ نصب در مسیر زیر انجام نشد: {folder}" + " ویندوز را خاموش روشن و دوباره سعی نمایید");
