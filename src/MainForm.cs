@@ -351,9 +351,8 @@ namespace mivotec
             {
                 if (drive.DriveType == DriveType.Fixed && drive.IsReady)
                 {
-                    string currentDrive = drive.Name; // Capture drive name
                     Invoke(new MethodInvoker(() =>
-                        lblStatus.Text = "Scanning drive: " + currentDrive));
+                        lblStatus.Text = "Scanning drive: " + drive.Name));
 
                     try
                     {
@@ -404,8 +403,7 @@ namespace mivotec
                 if (hasExe && hasMdf && hasLdf)
                 {
                     string[] blockedFolders = { "backup" };
-                    string lowerDirPath = dirPath.ToLower();
-                    if (!blockedFolders.Any(p => lowerDirPath.Contains(p)))
+                    if (!blockedFolders.Any(p => lowerPath.Contains(p)))
                     {
                         validFolders.Add(dirPath);
                     }
