@@ -488,11 +488,11 @@ namespace mivotec
 
         private bool ExtractAndCopyFilesTo(string targetPath)
         {
-            var Programs = GetSelectedProgramFileList();
+            var programFiles = GetSelectedProgramFileList();
             string resourcePrefix = "mivotec.Resources.";
 
             // پیدا کردن فایل exe در لیست (فرض: فقط یک فایل exe هست)
-            var exeFileName = Programs.FirstOrDefault(f => f.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
+            var exeFileName = programFiles.FirstOrDefault(f => f.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
             if (exeFileName != null)
             {
                 string existingExePath = Path.Combine(targetPath, exeFileName);
@@ -532,14 +532,14 @@ namespace mivotec
                 }
             }
 
-            if (!BackupOldFiles(targetPath, Programs))
+            if (!BackupOldFiles(targetPath, programFiles))
             {
                 MessageBox.Show("❌ نسخه پشتیبان اطلاعات گرفته نشد: " + targetPath + ". افزایش قابل نصب نیست.");
                 return false;
             }
 
             // اجرای کپی فایل‌ها پس از پشتیبان‌گیری
-            foreach (string fileName in Programs)
+            foreach (string fileName in programFiles)
             {
                 string resourceName = resourcePrefix + fileName;
 
